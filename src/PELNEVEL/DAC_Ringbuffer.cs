@@ -62,6 +62,7 @@ namespace PELNEVEL
 				if (this._head >= this._capacity)
 				{
 					this._head = 0;
+					this._isEmpty = false;
 				}
 
 				if (!this._isEmpty)
