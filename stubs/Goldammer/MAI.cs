@@ -24,15 +24,12 @@ namespace Goldammer
             foreach (String entry in entries.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 String[] parts = entry.Split(':');
-                lock (plugged)
+                if (!plugged.TryGetValue(parts[0], out MAIDevice device))
                 {
-                    if (!plugged.TryGetValue(parts[0], out MAIDevice device))
-                    {
-                        device = new MAIDevice(parts[0], Int32.Parse(parts[1]), Int32.Parse(parts[2]), Int32.Parse(parts[3]));
-                        plugged[parts[0]] = device;
-                    }
-                    list.Add(device);
+                    device = new MAIDevice(parts[0], Int32.Parse(parts[1]), Int32.Parse(parts[2]), Int32.Parse(parts[3]));
+                    plugged[parts[0]] = device;
                 }
+                list.Add(device);
             }
             return list;
         }

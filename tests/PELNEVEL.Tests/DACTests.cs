@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using Goldammer;
-using PELNEVEL;
 using Xunit;
 
 namespace PELNEVEL.Tests
