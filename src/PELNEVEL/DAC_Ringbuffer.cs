@@ -67,7 +67,7 @@ namespace PELNEVEL
 
 				if (!this._isEmpty)
 				{
-					this._tail = this._head + 1;
+					this._tail = (this._head + 1) % this._capacity;
 				}
 			}
 			else
@@ -89,7 +89,7 @@ namespace PELNEVEL
 				this._isEmpty = false;
 				if (!this._isEmpty)
 				{
-					this._tail = this._head + 1;
+					this._tail = (this._head + 1) % this._capacity;
 				}
 			}
 			if (Interlocked.CompareExchange(ref this._lock, 0, 1) != 1)

@@ -128,6 +128,10 @@ namespace PELNEVEL.Tests
             buffer.Enqueue(new double[] { 1, 2, 3, 4, 5, 6 });
             Assert.Equal(2u, buffer.Enqueue(new double[] { 7, 8, 9, 10, 11, 12 }));
             Assert.Equal(new double[] { 11, 12, 3, 4, 5, 6, 7, 8, 9, 10 }, buffer._buffer);
+            Assert.Equal(9u, buffer.Enqueue(new double[7]));
+            Assert.Equal(0u, buffer.TailPointer());
+            Assert.Equal(9u, buffer.Enqueue(new double[10]));
+            Assert.Equal(0u, buffer.TailPointer());
 
             Assert.True(buffer.RingbufferReset());
             Assert.Equal(new uint[] { 0, 0, 0 }, new[] { buffer.HeadPointer(), buffer.TailPointer(), buffer.DataAvailability() });
