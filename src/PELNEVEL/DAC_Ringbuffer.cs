@@ -56,7 +56,7 @@ namespace PELNEVEL
 
 			if (this._capacity - this._head >= (uint)items.Length)
 			{
-				Array.Copy(items, 0L, this._buffer, (long)this._head, (long)items.Length);
+				Array.Copy(items, 0L, this._buffer, this._head, items.Length);
 				this._head += (uint)items.Length;
 
 				if (this._head >= this._capacity)
@@ -77,11 +77,11 @@ namespace PELNEVEL
 				this._splitB = (uint)items.Length - this._splitA;
 
 				// A. Copy data to the buffer, left to right, starting the head.
-				System.Array.Copy(items, 0L, this._buffer, (long)this._head, (long)this._splitA);
+				System.Array.Copy(items, 0L, this._buffer, this._head, this._splitA);
 
 				// B. Copy data to the buffer, left to right, starting at index 0.
 				this._head = 0;
-				System.Array.Copy(items, (long)this._splitA, this._buffer, (long)this._head, (long)this._splitB);
+				System.Array.Copy(items, this._splitA, this._buffer, this._head, this._splitB);
 
 				// head indicates the last slot where data has been copied.
 				this._head = this._splitB;
@@ -97,7 +97,7 @@ namespace PELNEVEL
 				throw new InvalidOperationException();
 			}
             // Test
-            System.Array.Clear(this.head, 0, (int)this.head.Length);
+            System.Array.Clear(this.head, 0, this.head.Length);
 			this.head[this._head] = 5;
 			this.head[this._tail] = -5;
           
@@ -125,7 +125,7 @@ namespace PELNEVEL
 			if (retVal.Length <= availability)
 				minBuffer = (UInt32)retVal.Length;
 			else
-				minBuffer = (UInt32)availability;
+				minBuffer = availability;
 
 			// Tail <= Readpointer <= Head
 			if ((this._tail <= this._readpointer) && (this._readpointer <= this._head))
@@ -137,17 +137,17 @@ namespace PELNEVEL
 					availability = (UInt32)retVal.Length;
 
 				if (minBuffer >= availability)
-					System.Array.Copy(this._buffer, (long)this._readpointer, retVal, 0, (long)availability);
+					System.Array.Copy(this._buffer, this._readpointer, retVal, 0, availability);
 			}
 			else if ((this._tail <= this._readpointer) && (this._head <= this._readpointer))
 			{
 				this._splitA = this._capacity - this._readpointer;
-				System.Array.Copy(this._buffer, (long)this._readpointer, retVal, 0, (long)this._splitA);
+				System.Array.Copy(this._buffer, this._readpointer, retVal, 0, this._splitA);
 
 				this._splitB = this._head;
 				if (this._splitB > (retVal.Length - this._splitA))
 					this._splitB = (uint)retVal.Length - this._splitA;
-				System.Array.Copy(this._buffer, 0, retVal, (long)this._splitA, (long)this._splitB);
+				System.Array.Copy(this._buffer, 0, retVal, this._splitA, this._splitB);
 				this._readpointer = this._splitB;
 			}
 

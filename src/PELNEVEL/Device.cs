@@ -6,7 +6,7 @@ namespace PELNEVEL
     public class DACDevice
     {
         // NotificationLevel
-        private UInt32 NotificationLevel { get; set; } = (UInt32)256;
+        private UInt32 NotificationLevel { get; set; } = 256;
         public UInt32 ADUpdateCount
             {
             get { return NotificationLevel; }
@@ -21,7 +21,7 @@ namespace PELNEVEL
 
         // ADC
         public List<ADCChannelC> ADChannels = new List<ADCChannelC>();
-        public UInt32 BufferSize { get; set; } = (UInt32)256000;
+        public UInt32 BufferSize { get; set; } = 256000;
         public int ADChannelsCount { get; set; }
         public double ADCSampleRate { get; set; }
         public int ADCSampleRateSet(ADCSR sr)
