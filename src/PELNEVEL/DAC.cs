@@ -70,22 +70,19 @@ namespace PELNEVEL
                     if (device.ADChannels.Count != 0) device.ADChannels.Clear();
                     for (int i = 0; i < device.ADChannelsCount; i++)
                     {
-                        ADCChannelC adcCTemp = new ADCChannelC();
-                        device.ADChannels.Add(adcCTemp);
+                        device.ADChannels.Add(new ADCChannelC());
                     }
                     device.CTChannelsCount = mAIDevice.Info.CTChannels;
                     if (device.CTChannels.Count != 0) device.CTChannels.Clear();
                     for (int i = 0; i < device.CTChannelsCount; i++)
                     {
-                        CTChannelC ctCTemp = new CTChannelC();
-                        device.CTChannels.Add(ctCTemp);
+                        device.CTChannels.Add(new CTChannelC());
                     }
                     device.DAChannelsCount = mAIDevice.Info.DAChannels;
                     if (device.DAChannels.Count != 0) device.DAChannels.Clear();
                     for (int i = 0; i < device.DAChannelsCount; i++)
                     {
-                        DACChannelC daCTemp = new DACChannelC();
-                        device.DAChannels.Add(daCTemp);
+                        device.DAChannels.Add(new DACChannelC());
                     }
                 }
             }
@@ -157,9 +154,8 @@ namespace PELNEVEL
                     device.ADChannels[(int)u].Data.Enqueue(daten);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string.Concat("Fehler !", Environment.NewLine, ex.Message);
             }
         }
 
